@@ -1,0 +1,35 @@
+using System.IO;
+
+namespace SoldaTec
+{
+    internal static class ClientLocator
+    {
+        /// <summary>
+        /// Builds the per-user install path under the given LocalAppData root; the file is not
+        /// checked here, so callers must test that it exists.
+        /// </summary>
+        public static string GetClientExePath(string localAppData)
+        {
+            return Path.Combine(localAppData, "Programs", "evralin-client", "Evralin.exe");
+        }
+
+        public static bool TryStartClient()
+        {
+            string exe = GetClientExePath(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData));
+            // Returns false so the caller can fall back to downloading the setup instead of
+            // failing on a missing install.
+            if (!File.Exists(exe))
+            {
+                return false;
+            }
+
+            // The working directory is set to the install folder so relative paths in the client
+            // resolve next to its exe.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe)
+            {
+                WorkingDirectory = Path.GetDirectoryName(exe)
+            });
+            return true;
+        }
+    }
+}
