@@ -28,7 +28,7 @@ namespace SoldaTec
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe)
             {
                 WorkingDirectory = Path.GetDirectoryName(exe)
-            });
+            })?.Dispose();
             return true;
         }
     }
