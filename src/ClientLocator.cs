@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 
 namespace SoldaTec
@@ -15,7 +17,7 @@ namespace SoldaTec
 
         public static bool TryStartClient()
         {
-            string exe = GetClientExePath(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData));
+            string exe = GetClientExePath(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
             // Returns false so the caller can fall back to downloading the setup instead of
             // failing on a missing install.
             if (!File.Exists(exe))
@@ -25,7 +27,7 @@ namespace SoldaTec
 
             // The working directory is set to the install folder so relative paths in the client
             // resolve next to its exe.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe)
+            Process.Start(new ProcessStartInfo(exe)
             {
                 WorkingDirectory = Path.GetDirectoryName(exe)
             })?.Dispose();

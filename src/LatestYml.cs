@@ -75,8 +75,8 @@ namespace SoldaTec
 
             // Nur der Dateiname: das Setup liegt neben latest.yml im Kanal und
             // kommt flach in den Temp-Ordner, also ohne `\`, `/`, `.` und `..`-Segmente.
-            if (path == "." || path == ".." || !path.Equals(System.IO.Path.GetFileName(path), StringComparison.Ordinal)
-                || path.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0)
+            if (path == "." || path == ".." || !path.Equals(Path.GetFileName(path), StringComparison.Ordinal)
+                || path.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             {
                 throw Invalid("Die Datei latest.yml nennt einen ungültigen Dateinamen: " + path);
             }
